@@ -1,0 +1,26 @@
+using Newtonsoft.Json;
+using Resto.Front.Api.Data.Orders;
+
+namespace Get.Plugin.RCPay.Models.RCPay.DTOs
+{
+    /// <summary>
+    /// Extends Items, so a response can carry the same lines as the request.
+    /// </summary>
+    public class Data : Items
+    {
+        [JsonProperty("number")]
+        public string Number { get; set; }
+
+        [JsonProperty("status")]
+        public string Status { get; set; }
+
+        [JsonProperty("payment_url")]
+        public string PaymentUrl { get; set; }
+    }
+
+    public class Field
+    {
+        [JsonProperty("field")]
+        public string FieldInfo { get; set; }
+    }
+}
