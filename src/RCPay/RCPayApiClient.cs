@@ -168,12 +168,14 @@ namespace Get.Plugin.RCPay.Models.RCPay
                 }
                 var content = await response.Content.ReadAsStringAsync();
 
-                // A 401 or 403 fetches a fresh token and then forces the status to OK, so the
-                // rejected response body is still deserialized and returned as if it succeeded;
-                // the request itself is not retried.
+                // A 401 or 403 fetches a fresh token, unless this is the token request itself, and
+                // then forces the status to OK, so the rejected response body is still deserialized
+                // and returned as if it succeeded (a refused token reply then carries its reasons
+                // to GetOrUpdateToken); the request itself is not retried.
                 if (response.StatusCode == HttpStatusCode.Unauthorized || response.StatusCode == HttpStatusCode.Forbidden)
                 {
-                    GetOrUpdateToken(true);
+                    if (!isTokenRequest)
+                        GetOrUpdateToken(true);
                     response.StatusCode = HttpStatusCode.OK;
                 }
                 if (!response.IsSuccessStatusCode)

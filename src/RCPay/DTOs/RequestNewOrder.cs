@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 using Resto.Front.Api;
-using Resto.Front.Api.Data.Taxes;
 
 namespace Get.Plugin.RCPay.Models.RCPay.DTOs
 {
@@ -76,6 +75,18 @@ namespace Get.Plugin.RCPay.Models.RCPay.DTOs
 
         [JsonProperty("quantity")]
         public double Quantity { get; set; }
+
+        [JsonProperty("price")]
+        public decimal Price { get; set; }
+    }
+
+    public class Meta
+    {
+        [JsonProperty("custom_sku")]
+        public string CustomSku { get; set; }
+
+        [JsonProperty("name")]
+        public string Name { get; set; }
 
         [JsonProperty("price")]
         public decimal Price { get; set; }

@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using Resto.Front.Api.Data.Orders;
+using System.Collections.Generic;
 
 namespace Get.Plugin.RCPay.Models.RCPay.DTOs
 {
@@ -16,6 +17,18 @@ namespace Get.Plugin.RCPay.Models.RCPay.DTOs
 
         [JsonProperty("payment_url")]
         public string PaymentUrl { get; set; }
+    }
+
+    public class ResponseOrder
+    {
+        [JsonProperty("data")]
+        public Data Data { get; set; }
+
+        [JsonProperty("message")]
+        public string Message { get; set; }
+
+        [JsonProperty("errors")]
+        public List<Field> Errors { get; set; }
     }
 
     public class Field

@@ -28,7 +28,7 @@ namespace Get.Plugin.RCPay.Models.Transport.DTOs
         {
             webClient = new HttpClient
             {
-                BaseAddress = new Uri("https://api-ru.iiko.services")
+                BaseAddress = new Uri(Settings.Default.TransportApiUrl)
             };
             // The token is fetched synchronously, blocking on the async call, so the constructor
             // throws if the login fails.
