@@ -1,0 +1,122 @@
+using System;
+using System.Linq;
+using Get.Plugin.RCPay.Properties;
+using Resto.Front.Api;
+using Resto.Front.Api.Data.Brd;
+using Resto.Front.Api.Data.Orders;
+using Resto.Front.Api.Data.Payments;
+using Xunit;
+using static Tests.Plugin;
+
+namespace Tests
+{
+    public class TimerTests
+    {
+        [Fact]
+        public void PaidHallAndPickupOrdersArePaidClosedAndUntracked() => Isolated(() =>
+        {
+            Settings.Default["HandleAllOrdersTypes"] = true;
+            var host = NewHost().Start();
+            foreach (var command in new[] { "order hall soup 300 1", "order pickup tea 50 2", "bill 1", "bill 2", "pay 1", "pay 2" })
+                host.Do(command);
+            foreach (var number in new[] { 1, 2 })
+            {
+                WaitFor(() => host.Invoice(number) == null, "invoice untracked");
+                var order = host.Front.OrderByNumber(number);
+                var payment = Assert.Single(order.Payments);
+                Assert.Equal(OrderStatus.CLOSED, order.Status);
+                Assert.Same(host.RCPayType, payment.Type);
+                Assert.Equal(order.ResultSum, payment.Sum);
+                Assert.Equal(PaymentStatus.PROCESSED, payment.Status);
+            }
+            Assert.True(host.Seen("The order was previously closed."));
+        });
+
+        [Fact]
+        public void PaidCourierDeliveryIsDeliveredOnceOnTheWayAndClosedThroughTransport() => Isolated(() =>
+        {
+            Settings.Default["CloseDeliveryOrder"] = true;
+            var host = NewHost().Start();
+            foreach (var command in new[] { "order courier pizza 500 2", "bill 1", "pay 1" })
+                host.Do(command);
+            WaitFor(() => host.Seen("sum =  order.ResultSum"), "a later pass");
+            var payment = Assert.Single(host.Front.OrderByNumber(1).Payments);
+            Assert.True(payment.IsPreliminary);
+            Assert.Equal(1000m, payment.Sum);
+            Assert.True(host.Seen("warning: Не могу перевести заказ №1 в статус \"Доставлен\""));
+            Assert.NotNull(host.Invoice(1));
+
+            host.Do("onway 1");
+            WaitFor(() => host.Invoice(1) == null, "invoice untracked");
+            var order = (DeliveryOrder)host.Front.OrderByNumber(1);
+            Assert.Equal(OrderStatus.CLOSED, order.Status);
+            Assert.NotNull(order.ActualDeliverTime);
+            Assert.True(host.Seen("INFO: Closed."));
+        });
+
+        [Fact]
+        public void WithRemovePrepaysEarlierPaymentsAreReplaced() => Isolated(() =>
+        {
+            Settings.Default["RemovePrepays"] = true;
+            Settings.Default["HandleAllOrdersTypes"] = true;
+            var host = NewHost().Start();
+            foreach (var command in new[] { "order hall soup 300 1", "cash 1 100", "bill 1", "pay 1" })
+                host.Do(command);
+            WaitFor(() => host.Front.OrderByNumber(1).Status == OrderStatus.CLOSED, "payment");
+            var payment = Assert.Single(host.Front.OrderByNumber(1).Payments);
+            Assert.Same(host.RCPayType, payment.Type);
+            Assert.Equal(300m, payment.Sum);
+        });
+
+        [Fact]
+        public void DeclinedInvoiceAndDeletedOrderAreUntracked() => Isolated(() =>
+        {
+            var host = NewHost().Start();
+            foreach (var command in new[] { "order courier pizza 500 1", "order pickup tea 50 1", "bill 1", "bill 2", "decline 1", "delete 2", "pay 2" })
+                host.Do(command);
+            WaitFor(() => host.Invoice(1) == null && host.Invoice(2) == null, "invoices untracked");
+            Assert.Equal(OrderStatus.NEW, host.Front.OrderByNumber(1).Status);
+            Assert.Empty(host.Front.OrderByNumber(1).Payments);
+            Assert.True(host.Seen("The order was previously deleted."));
+        });
+
+        [Fact]
+        public void LockedOrderIsRetriedUntilTheCashierLeavesIt() => Isolated(() =>
+        {
+            Settings.Default["HandleAllOrdersTypes"] = true;
+            var host = NewHost().Start();
+            foreach (var command in new[] { "order hall soup 300 1", "bill 1", "lock 1", "pay 1" })
+                host.Do(command);
+            WaitFor(() => host.Front.Lines.Count(l => l.Contains("необходимо выйти из-за заказа №1")) > 1, "a retry");
+            Assert.Empty(host.Front.OrderByNumber(1).Payments);
+            host.Do("unlock 1");
+            WaitFor(() => host.Front.OrderByNumber(1).Status == OrderStatus.CLOSED, "payment");
+            Assert.Contains(host.Front.OrderByNumber(1).Payments, p => p.Type == host.RCPayType && p.Sum == 300m);
+        });
+
+        [Fact]
+        public void WrongTransportApiKeyFailsTimerStart() => Isolated(() =>
+        {
+            Settings.Default["CloseDeliveryOrder"] = true;
+            var host = NewHost();
+            Settings.Default["TransportApiKey"] = "wrong";
+            host.Start();
+            Assert.True(host.Seen("API login is not authorized."));
+            Assert.False(host.Seen("timer started"));
+        });
+
+        [Fact]
+        public void WrongOrganizationLeavesDeliveryOpen() => Isolated(() =>
+        {
+            Settings.Default["CloseDeliveryOrder"] = true;
+            var host = NewHost();
+            Settings.Default["TransportOganisationId"] = Guid.NewGuid();
+            host.Start();
+            foreach (var command in new[] { "order courier pizza 500 1", "bill 1", "onway 1", "pay 1" })
+                host.Do(command);
+            WaitFor(() => host.Seen("Cannot close order - Organization"), "the refusal");
+            Assert.Equal(DeliveryStatus.Delivered, ((DeliveryOrder)host.Front.OrderByNumber(1)).DeliveryStatus);
+            Assert.NotNull(host.Invoice(1));
+        });
+    }
+}
