@@ -15,21 +15,15 @@ namespace Tests
 {
     /// <summary>
     /// Runs each test in an AppDomain of its own, as the host gives each plug-in one, so that the
-    /// plug-in's static state (client, timer, credentials, storned orders) starts afresh.
+    /// plug-in's static state (client, timer, credentials, storned orders) starts afresh. The domains
+    /// are not unloaded: Mono crashes unloading one whose timer still runs.
     /// </summary>
     public static class Plugin
     {
         public static void Isolated(CrossAppDomainDelegate body)
         {
             var domain = AppDomain.CreateDomain("plug-in", null, new AppDomainSetup { ApplicationBase = Path.GetDirectoryName(new Uri(typeof(Plugin).Assembly.CodeBase).LocalPath) });
-            try
-            {
-                domain.DoCallBack(new Runner { Body = body }.Run);
-            }
-            finally
-            {
-                // AppDomain.Unload(domain);
-            }
+            domain.DoCallBack(new Runner { Body = body }.Run);
         }
 
         [Serializable]
