@@ -47,11 +47,10 @@ namespace Tests
             Assert.NotNull(host.Invoice(1));
 
             host.Do("onway 1");
-            WaitFor(() => host.Invoice(1) == null, "invoice untracked");
+            WaitFor(() => host.Seen("INFO: Closed.") && host.Invoice(1) == null, "closing and untracking");
             var order = (DeliveryOrder)host.Front.OrderByNumber(1);
             Assert.Equal(OrderStatus.CLOSED, order.Status);
             Assert.NotNull(order.ActualDeliverTime);
-            Assert.True(host.Seen("INFO: Closed."));
         });
 
         [Fact]
