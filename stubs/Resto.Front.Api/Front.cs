@@ -76,7 +76,7 @@ namespace Resto.Front.Api
         }
 
         /// <summary>Applies a change to a new copy of the order; a status change raises OrderChanged on the notification thread.</summary>
-        public Order Change(Guid orderId, Action<Order> change)
+        public void Change(Guid orderId, Action<Order> change)
         {
             Order old, now;
             lock (_orders)
@@ -90,7 +90,6 @@ namespace Resto.Front.Api
             }
             if (now.Status != old.Status)
                 _notificationThread.Schedule(() => _orderChanged.OnNext(new EntityChangedEventArgs<IOrder>(now)));
-            return now;
         }
 
         /// <summary>The cloud's command to close a delivered delivery.</summary>
