@@ -52,8 +52,8 @@ namespace Get.Plugin.RCPay.Models
             // value of zero or below makes the Timer constructor throw.
             _timer = new Timer(Settings.Default.CheckTimerTimeOut * 1000);
             _timer.Elapsed += OnTimedEvent;
-            // AutoReset fires the event again even if the previous run has not finished. The timer
-            // thread pool can therefore run two passes over the same orders at once.
+            // AutoReset fires the event again even if the previous run has not finished. Such a
+            // tick finds _isWorking set and returns, so two passes never run at once.
             _timer.AutoReset = true;
             _timer.Enabled = true;
 
@@ -71,6 +71,9 @@ namespace Get.Plugin.RCPay.Models
         /// </summary>
         private static void OnTimedEvent(Object source, System.Timers.ElapsedEventArgs e)
         {
+            if (_isWorking)
+                return;
+            _isWorking = true;
             try
             {
                 // An empty or null list means nothing is awaiting payment, so the pass ends
@@ -204,15 +207,16 @@ namespace Get.Plugin.RCPay.Models
                                             if (payment != null)
                                             {
                                                 // If the existing QR payment already equals the
-                                                // order total, it is left as is. Otherwise the new
-                                                // invoice amount is added on top of it.
+                                                // order total, it is left as is. Otherwise it is set
+                                                // to the paid invoice amount, which a pass that sees
+                                                // the invoice again must not add a second time.
                                                 if (order.ResultSum == payment.Sum)
                                                     PluginContext.Log.Info("Payment \"" + RCPayPlugin.RCPayPaymentType.Name + "\" sum =  order.ResultSum");
                                                 else
                                                 {
-                                                    PluginContext.Operations.ChangePaymentItemSum(payment.Sum + resultSum, paymentItem: payment,
+                                                    PluginContext.Operations.ChangePaymentItemSum(resultSum, paymentItem: payment,
                                                         order: order, credentials: _credentials);
-                                                    PluginContext.Log.Info($"Payment \"{RCPayPlugin.RCPayPaymentType.Name}\" changed sum to {payment.Sum + resultSum}");
+                                                    PluginContext.Log.Info($"Payment \"{RCPayPlugin.RCPayPaymentType.Name}\" changed sum to {resultSum}");
                                                 }
                                             }
                                             else
@@ -326,9 +330,9 @@ namespace Get.Plugin.RCPay.Models
                                                     PluginContext.Log.Info("Payment \"" + RCPayPlugin.RCPayPaymentType.Name + "\" sum =  order.ResultSum");
                                                 else
                                                 {
-                                                    PluginContext.Operations.ChangePaymentItemSum(payment.Sum + resultSum, paymentItem: payment,
+                                                    PluginContext.Operations.ChangePaymentItemSum(resultSum, paymentItem: payment,
                                                         order: order, credentials: _credentials);
-                                                    PluginContext.Log.Info($"Payment \"{RCPayPlugin.RCPayPaymentType.Name}\" changed sum to {payment.Sum + resultSum}");
+                                                    PluginContext.Log.Info($"Payment \"{RCPayPlugin.RCPayPaymentType.Name}\" changed sum to {resultSum}");
                                                 }
                                             }
                                             else
@@ -358,10 +362,12 @@ namespace Get.Plugin.RCPay.Models
 
                                     #region Закрываем заказ в доставке
 
-                                    // Cloud closing runs after the delivery was marked delivered.
-                                    // It is the only place that uses _transportApiClient, which
-                                    // exists only when CloseDeliveryOrder is on.
-                                    if (order is IDeliveryOrder && order.OrderType.OrderServiceType == OrderServiceTypes.Delivery && Settings.Default.CloseDeliveryOrder)
+                                    // Cloud closing runs after the delivery was marked delivered,
+                                    // so not for one that is not yet on the way. It is the only
+                                    // place that uses _transportApiClient, which exists only when
+                                    // CloseDeliveryOrder is on.
+                                    if (order is IDeliveryOrder && order.OrderType.OrderServiceType == OrderServiceTypes.Delivery && Settings.Default.CloseDeliveryOrder
+                                        && (order as IDeliveryOrder).DeliveryStatus >= Resto.Front.Api.Data.Brd.DeliveryStatus.OnWay)
                                     {
                                         PluginContext.Log.Info("Closing order by apiTransport.");
                                         var response = _transportApiClient.CloseDeliveryOrderByID((order as IDeliveryOrder).DeliveryId);
@@ -446,6 +452,10 @@ namespace Get.Plugin.RCPay.Models
             catch (Exception ex)
             {
                 PluginContext.Log.Error($"{ex}");
+            }
+            finally
+            {
+                _isWorking = false;
             }
         }
 

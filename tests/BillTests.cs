@@ -3,6 +3,7 @@ using Get.Plugin.RCPay.Models.RCPay.DTOs;
 using Get.Plugin.RCPay.Properties;
 using Newtonsoft.Json.Linq;
 using Resto.Front.Api;
+using Resto.Front.Api.Data.Payments;
 using Xunit;
 using static Tests.Plugin;
 
@@ -27,6 +28,7 @@ namespace Tests
             Assert.True(JToken.DeepEquals(JObject.Parse("{quantity: 2.0, price: 1000.0, meta: {custom_sku: 'sku-pizza', name: 'pizza', price: 500.0}}"), invoice["lines"].Single()));
             Assert.Equal(qr.Value, (string)JObject.Parse(host.Invoice(1))["PaymentUrl"]);
 
+            host.Front.Change(host.Front.OrderByNumber(1).Id, o => o.Payments = new[] { new PaymentItem(host.Cash, 100) { Status = PaymentStatus.DELETED } });
             Assert.Equal(qr.Value, host.Qr(1));
             Assert.Single(host.RCPay.Invoices);
             host.Front.Change(host.Front.OrderByNumber(1).Id, o => o.Items = new[] { new ProductItem { Product = new Product(), Price = 500, Amount = 1 } });
@@ -59,6 +61,13 @@ namespace Tests
             Assert.Null(host.Qr(4));
             Assert.True(host.Seen("The lines field is required."));
             Assert.Empty(host.RCPay.Invoices);
+
+            host.Do("order courier pizza 500 1");
+            host.RCPay.ExpireTokens();
+            Assert.Null(host.Qr(5));
+            Assert.Null(host.Invoice(5));
+            var withFreshToken = host.Qr(5);
+            Assert.Equal((string)host.RCPay.Invoices["1"]["payment_url"], withFreshToken);
         });
 
         [Fact]

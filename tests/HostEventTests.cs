@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
+using System.Threading;
 using Get.Plugin.RCPay;
+using Resto.Front.Api.Data.Orders;
 using Xunit;
 using static Tests.Plugin;
 
@@ -12,13 +14,19 @@ namespace Tests
         public void OrderClosedOrDeletedOutsideRCPayLosesItsInvoice() => Isolated(() =>
         {
             var host = NewHost().Start();
-            foreach (var command in new[] { "order courier a 100 1", "order courier b 100 1", "order courier c 100 1", "order courier d 100 1", "bill 1", "bill 2", "bill 3", "cash 1 100", "close 1" })
+            foreach (var command in new[] { "order courier a 100 1", "order courier b 100 1", "order courier c 100 1", "order courier d 100 1", "order courier e 100 1", "bill 5" })
+                host.Do(command);
+            host.Front.Change(host.Front.OrderByNumber(5).Id, o => o.Status = OrderStatus.CLOSED);
+            Thread.Sleep(1000);
+            host.Front.AddPaymentItem(100, null, host.RCPayType, host.Front.OrderByNumber(5), host.Cashier);
+            foreach (var command in new[] { "bill 1", "bill 2", "bill 3", "cash 1 100", "close 1" })
                 host.Do(command);
             host.Front.AddPaymentItem(100, null, host.RCPayType, host.Front.OrderByNumber(2), host.Cashier);
-            foreach (var command in new[] { "close 2", "delete 3", "close 4" })
+            foreach (var command in new[] { "close 2", "delete 3", "cash 4 100", "close 4" })
                 host.Do(command);
             WaitFor(() => host.Invoice(1) == null && host.Invoice(3) == null, "invoices removed");
             Assert.NotNull(host.Invoice(2));
+            Assert.NotNull(host.Invoice(5));
             Assert.Equal(2, host.Front.Lines.Count(l => l.Contains("INFO: Order closed not through RCPay")));
         });
 
@@ -31,11 +39,14 @@ namespace Tests
             Assert.True(host.Seen("popup: СПБ RCPay: Необходимо вручную произвести возврат средств в личном кабинете RCPay."));
             Assert.Null(host.Qr(1));
             Assert.True(host.Seen("warning: Невозможно сгенерировать QR для сторнированного заказа"));
+            host.Do("order courier tea 50 1");
+            host.Do("return 2");
+            Assert.Null(host.Qr(2));
             host.Do("session");
             Assert.Empty(RCPayPlugin.StornedOrders);
 
             host.Do("return");
-            Assert.Equal(2, host.Front.Lines.Count(l => l.StartsWith("popup:")));
+            Assert.Equal(3, host.Front.Lines.Count(l => l.StartsWith("popup:")));
             Assert.Empty(RCPayPlugin.StornedOrders);
 
             var processor = host.Front.Processors.Single();

@@ -168,15 +168,16 @@ namespace Get.Plugin.RCPay.Models.RCPay
                 }
                 var content = await response.Content.ReadAsStringAsync();
 
-                // A 401 or 403 fetches a fresh token, unless this is the token request itself, and
-                // then forces the status to OK, so the rejected response body is still deserialized
-                // and returned as if it succeeded (a refused token reply then carries its reasons
-                // to GetOrUpdateToken); the request itself is not retried.
+                // A 401 or 403 on the token request itself is forced to OK, so the refused token
+                // reply is deserialized and carries its reasons to GetOrUpdateToken. On any other
+                // request it fetches a fresh token, and this request still fails below and returns
+                // default, as in Get; only the next call uses the new token.
                 if (response.StatusCode == HttpStatusCode.Unauthorized || response.StatusCode == HttpStatusCode.Forbidden)
                 {
                     if (!isTokenRequest)
                         GetOrUpdateToken(true);
-                    response.StatusCode = HttpStatusCode.OK;
+                    else
+                        response.StatusCode = HttpStatusCode.OK;
                 }
                 if (!response.IsSuccessStatusCode)
                 {

@@ -173,11 +173,13 @@ namespace Resto.Front.Api
 
         public void DeletePreliminaryPaymentItem(IPaymentItem paymentItem, IDeliveryOrder order, ICredentials credentials) => DeletePaymentItem(paymentItem, order, credentials);
 
-        /// <summary>Processes the order's payments and closes it.</summary>
+        /// <summary>Processes the order's payments and closes it, if they cover its sum.</summary>
         public void PayOrder(ICredentials credentials, IOrder order, object paymentOptions) => Change(order.Id, o =>
         {
             if (o.Status == OrderStatus.CLOSED || o.Status == OrderStatus.DELETED)
                 throw new InvalidOperationException($"Order #{o.Number} is {o.Status}");
+            if (o.Payments.Sum(p => p.Sum) < o.ResultSum)
+                throw new InvalidOperationException($"Order #{o.Number} is not fully paid");
             o.Payments = o.Payments.Select(p => ((PaymentItem)p).With(x => x.Status = PaymentStatus.PROCESSED)).ToList();
             o.Status = OrderStatus.CLOSED;
             if (o is DeliveryOrder d)

@@ -36,6 +36,9 @@ namespace Stubs
             return token;
         }
 
+        /// <summary>The tokens given out so far expire.</summary>
+        public void ExpireTokens() => _tokens.Clear();
+
         protected bool Authorized(HttpListenerRequest request) =>
             _tokens.Contains((request.Headers["Authorization"] ?? "").Replace("Bearer ", ""));
 

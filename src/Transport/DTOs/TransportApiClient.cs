@@ -35,7 +35,7 @@ namespace Get.Plugin.RCPay.Models.Transport.DTOs
             GetToken();
         }
 
-        private async Task<KeyValuePair<HttpStatusCode, string>> Request<T>(string url, T requestObject)
+        private async Task<KeyValuePair<HttpStatusCode, string>> Request<T>(string url, T requestObject, bool isRepeat = false)
         {
             var requestObjectString = JsonConvert.SerializeObject(requestObject, Formatting.Indented);
             StringContent httpContent = new StringContent(requestObjectString, Encoding.UTF8, "application/json");
@@ -50,15 +50,16 @@ namespace Get.Plugin.RCPay.Models.Transport.DTOs
                 PluginContext.Log.Info(requestObjectString);
             var result = await response.Content.ReadAsStringAsync();
 
-            // A 401 caused by the login itself is fatal. Any other 401 refreshes the token and
-            // repeats the request, with no limit on repeats.
-            if (response.StatusCode == HttpStatusCode.Unauthorized)
+            // A 401 caused by the login itself, or any 401 to the token request, is fatal. Any
+            // other 401 refreshes the token and repeats the request once; a 401 to the repeat is
+            // returned to the caller.
+            if (response.StatusCode == HttpStatusCode.Unauthorized && !isRepeat)
             {
-                if (result.Contains("Login " + ApiKey + " is not authorized."))
+                if (result.Contains("Login " + ApiKey + " is not authorized.") || url.Contains("access_token"))
                     throw new Exception("API login is not authorized.");
 
                 GetToken();
-                return await Request(url, requestObject);
+                return await Request(url, requestObject, true);
             }
 
             return new KeyValuePair<HttpStatusCode, string>(response.StatusCode, result);

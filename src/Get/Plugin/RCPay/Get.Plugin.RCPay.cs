@@ -297,19 +297,18 @@ namespace Get.Plugin.RCPay
 			{
 				var order = PluginContext.Operations.GetOrderById(orderId);
 
-				// A non-deleted payment blocks the QR only if it is a storned order, has a
-				// positive sum while RemovePrepays is off, or is processed, external or a prepay.
-				// The storned check sits inside this loop, so it is reached only when the order
-				// has at least one non-deleted payment.
+				// A storned order gets no QR, whatever its payments are now.
+				if (StornedOrders.Contains(orderId))
+				{
+					PluginContext.Operations.AddWarningMessage("Невозможно сгенерировать QR для сторнированного заказа", RCPayPlugin.PluginName);
+					PluginContext.Log.Warn($"Order #{order.Number} ({order.Id}) not cheked. Order was storned earlier");
+					return null;
+				}
+
+				// A non-deleted payment blocks the QR only if it has a positive sum while
+				// RemovePrepays is off, or is processed, external or a prepay.
 				foreach (var paym in order.Payments.Where(x => x.Status != PaymentStatus.DELETED))
 				{
-					if (StornedOrders.Contains(orderId))
-					{
-						PluginContext.Operations.AddWarningMessage("Невозможно сгенерировать QR для сторнированного заказа", RCPayPlugin.PluginName);
-						PluginContext.Log.Warn($"Order #{order.Number} ({order.Id}) not cheked. Order was storned earlier");
-						return null;
-					}
-
 					if (!RemovePrepays && paym.Sum > 0)
 					{
 						PluginContext.Operations.AddWarningMessage($"В заказе #{order.Number} присутсвуют платежи\nQR-код на оплату не будет сгенерирован", RCPayPlugin.PluginName);	
@@ -336,9 +335,9 @@ namespace Get.Plugin.RCPay
 
 						var externalData = OrderExternalDataHelper.GetOrderToCheck(order.Id);
 						// With RemovePrepays the QR is for the whole ResultSum. Otherwise existing
-						// payments are taken off, e.g. ResultSum 1000 with 300 already paid gives
-						// 700.
-						decimal currentSum = RemovePrepays ? order.ResultSum : order.ResultSum - order.Payments.Sum(x => x.Sum);
+						// non-deleted payments are taken off, e.g. ResultSum 1000 with 300 already
+						// paid gives 700.
+						decimal currentSum = RemovePrepays ? order.ResultSum : order.ResultSum - order.Payments.Where(x => x.Status != PaymentStatus.DELETED).Sum(x => x.Sum);
 						string paymentURL = string.Empty;
 						PluginContext.Log.Info($"Try generate QR for order #{order.Number}({order.Id}) for the sum {order.ResultSum}");
 
@@ -483,6 +482,9 @@ namespace Get.Plugin.RCPay
 			System.Threading.Thread.Sleep(5000);
 			try
 			{
+				// Read again, as payments that appeared during the wait are not in the order read
+				// before it.
+				order = PluginContext.Operations.GetOrderById(order.Id);
 				PluginContext.Log.Info($"Order {order.Number}('{order.Id}') was closed");
 
 				// A positive RCPay payment means the order was settled through RCPay, so its
@@ -598,6 +600,7 @@ namespace Get.Plugin.RCPay
 							PluginContext.Log.Error("It is necessary to set up an external payment type with the type \"" + _paymentProcessor.PaymentSystemName + "\"");
 							PluginContext.Operations.AddErrorMessage("Необходимо настроить внешний тип оплаты с типом \"" + _paymentProcessor.PaymentSystemName + "\". Плагин остановлен..", RCPayPlugin.PluginName);
 							PluginContext.Shutdown("Plugin is not configured.");
+							return;
 						}
 					}
 					catch (Exception)
@@ -605,6 +608,7 @@ namespace Get.Plugin.RCPay
 						PluginContext.Log.Error("Cannot find payment type with type \"" + _paymentProcessor.PaymentSystemName + "\"");
 						PluginContext.Operations.AddErrorMessage("Не найдень внешний тип оплаты с типом \"" + _paymentProcessor.PaymentSystemName + "\". Плагин остановлен..", RCPayPlugin.PluginName);
 						PluginContext.Shutdown("Plugin is not configured.");
+						return;
 					}
 
 					PluginContext.Log.Info("Used payment type: \"" + RCPayPaymentType.Name + "\"");
