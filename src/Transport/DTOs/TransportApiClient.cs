@@ -22,11 +22,11 @@ namespace Get.Plugin.RCPay.Models.Transport.DTOs
         public static readonly Guid OrganizationId = Settings.Default.TransportOganisationId;
 
         private string _token;
-        private readonly HttpClient webClient;
+        private readonly HttpClient _httpClient;
 
         public TransportApiClient()
         {
-            webClient = new HttpClient
+            _httpClient = new HttpClient
             {
                 BaseAddress = new Uri(Settings.Default.TransportApiUrl)
             };
@@ -43,9 +43,9 @@ namespace Get.Plugin.RCPay.Models.Transport.DTOs
             // The token request itself is sent without the bearer header and is not logged, which
             // keeps the API key out of the log.
             if (!url.Contains("access_token"))
-                webClient.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _token);
+                _httpClient.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _token);
 
-            var response = await webClient.PostAsync(url, httpContent);
+            var response = await _httpClient.PostAsync(url, httpContent);
             if (!url.Contains("access_token"))
                 PluginContext.Log.Info(requestObjectString);
             var result = await response.Content.ReadAsStringAsync();
