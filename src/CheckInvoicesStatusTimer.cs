@@ -154,7 +154,7 @@ namespace Get.Plugin.RCPay.Models
                                     // the order total.
                                     var resultSum = data.Lines.Sum(x => x.Price);
 
-                                    if (order is IDeliveryOrder deliveryOrder)
+                                    if (order is IDeliveryOrder)
                                     {
                                         #region Для доставок
 
@@ -247,7 +247,7 @@ namespace Get.Plugin.RCPay.Models
                                                 // Delivered and the actual delivery time are
                                                 // submitted in one edit session, so they apply
                                                 // together.
-                                                session.ChangeDeliveryActualDeliverTime(DateTime.Now.ToLocalTime(), od);
+                                                session.ChangeDeliveryActualDeliverTime(DateTime.Now, od);
 
                                                 PluginContext.Operations.SubmitChanges(_credentials, session);
                                                 PluginContext.Log.Info("Order responseTransaction changed to delivered");
