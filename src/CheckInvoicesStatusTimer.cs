@@ -250,7 +250,7 @@ namespace Get.Plugin.RCPay.Models
                                                 session.ChangeDeliveryActualDeliverTime(DateTime.Now, od);
 
                                                 PluginContext.Operations.SubmitChanges(_credentials, session);
-                                                PluginContext.Log.Info("Order responseTransaction changed to delivered");
+                                                PluginContext.Log.Info("Order status changed to delivered");
                                             }
 
                                             // This compares od as loaded before the submit above.
